@@ -55,6 +55,7 @@ namespace LimbsPlus.Tests
         {
             Assert.DoesNotMatch("Bleed|BLEED|FRACTURE|CONTUSION", Run("hit ArmLeft 9", "hit LegRight 9", "hit Chest 9"));
 
+            Assert.Contains("[Limbs+] FRACTURE on LEFT ARM!", RunUntil("FRACTURE", "hit ArmLeft 25"));
             string output = RunUntil("CONTUSION inflicted (10s)!", "hit LegLeft 50");
             Assert.Matches(@"(ARTERIAL BLEED \(Level 2\)|Light Bleed \(Level 1\)) on LEFT LEG!", output);
             Run("wait 0.3");
@@ -271,8 +272,10 @@ namespace LimbsPlus.Tests
             Assert.Contains("[Limbs+] Hit LEFT ARM (-1.0) -> 50.0/60", Run("wait 2", "hit ArmLeft 1"));
             Assert.Contains("[Haptic]", Run("menu Toggle Wrist Body HUD", "wait 0.5", "poke PAINKILL"));
 
-            Assert.DoesNotContain("[Limbs+] Hit", Run("scene Next", "wait 0.5", "hit ArmLeft 9"));
-            Assert.Equal("panel closed", Show().Single());
+            Assert.Equal("panel closed", Lines(Run("scene Next", "show")).Last());
+            Run("menu Toggle Wrist Body HUD");
+            Assert.Equal("440 / 440 HP", Show()[0]);
+            Assert.DoesNotContain("[Limbs+] Hit", Run("wait 0.5", "hit ArmLeft 9"));
             Assert.Contains("[Limbs+] Hit LEFT ARM (-1.0) -> 59.0/60", Run("wait 3", "hit ArmLeft 1"));
         }
     }

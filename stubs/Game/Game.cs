@@ -259,7 +259,7 @@ namespace StandInGame
             GameObject popUpGo = AddChild(root.transform, "PopUpMenu", new Vector3(0f, 1.45f, 0.45f));
             PopUpMenuView popUp = popUpGo.AddComponent<PopUpMenuView>();
             popUp.radialPageView = AddChild(popUpGo.transform, "RadialPageView", new Vector3(0f, 1.45f, 0.45f)).AddComponent<PageView>();
-            popUp.mainPage = new MenuPage { name = "Main" };
+            popUp.mainPage = new MenuPage();
             popUp.mainPage.items.Add(new PageItem("Inventory", Direction.North, MenuAction("Inventory")));
             popUp.mainPage.items.Add(new PageItem("Preferences", Direction.East, MenuAction("Preferences")));
             popUp.mainPage.items.Add(new PageItem("Levels", Direction.West, MenuAction("Levels")));

@@ -174,7 +174,6 @@ namespace Il2CppSLZ.Marrow.Menu
 
     public class MenuPage : Il2CppSystem.Object
     {
-        public string name;
         public List<PageItem> items = new List<PageItem>();
     }
 

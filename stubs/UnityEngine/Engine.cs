@@ -63,9 +63,7 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        WorldSpace = 2
     }
 
     public class Canvas : Behaviour
@@ -103,22 +101,18 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture.name };
+            return new Sprite { texture = texture, name = texture.name };
         }
     }
 
     public class Font : Object
     {
-        public int fontSize { get; private set; }
-
         public static Font CreateDynamicFontFromOSFont(string fontname, int size)
         {
-            return new Font { name = fontname, fontSize = size };
+            return new Font { name = fontname };
         }
     }
 

@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
         DontUnloadUnusedAsset = 32
     }
 
@@ -68,7 +67,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object obj) => obj is Object o ? this == o : obj is null && Destroyed;
         public override int GetHashCode() => _instanceId;
-        public override string ToString() => $"{name} ({GetType().Name})";
 
         internal static void DropDestroyed() => Live.RemoveAll(o => o.Destroyed);
     }
