@@ -2,6 +2,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BoneLib;
 using BoneLib.BoneMenu;
+using Il2CppSLZ.Marrow;
 using MelonLoader;
 using StandInGame;
 using UnityEngine;
@@ -32,6 +33,11 @@ namespace LimbsPlus.Tests
             Assert.Equal(100f, Health.curr_Health);
             // Only an origin: the nearest bone is the right lower leg.
             Assert.Contains("[Limbs+] Hit RIGHT LEG (-5.0) -> 60.0/65", Run("shoot 0.1 0.45 0.1 5"));
+            GameObject otherRig = new GameObject("Other Rig");
+            otherRig.AddComponent<RigManager>();
+            Player_Health otherHealth = otherRig.AddComponent<Player_Health>();
+            otherHealth.ReceiveAttack(new Attack { damage = 30f });
+            Assert.Equal(70f, otherHealth.curr_Health);
 
             Assert.DoesNotContain("[Limbs+] Hit", Run("scene Grace", "wait 1", "hit Head 50", "wait 0.1"));
             Assert.Equal(100f, Health.curr_Health);
@@ -56,9 +62,8 @@ namespace LimbsPlus.Tests
             Assert.DoesNotMatch("Bleed|BLEED|FRACTURE|CONTUSION", Run("hit ArmLeft 9", "hit LegRight 9", "hit Chest 9"));
 
             Assert.Contains("[Limbs+] FRACTURE on LEFT ARM!", RunUntil("FRACTURE", "hit ArmLeft 25"));
-            string output = RunUntil("CONTUSION inflicted (10s)!", "hit LegLeft 50");
-            Assert.Matches(@"(ARTERIAL BLEED \(Level 2\)|Light Bleed \(Level 1\)) on LEFT LEG!", output);
-            Run("wait 0.3");
+            Assert.Contains("[Limbs+] ARTERIAL BLEED (Level 2) on STOMACH!", RunUntil("ARTERIAL", "hit Pelvis 30"));
+            RunUntil("[Limbs+] CONTUSION inflicted (10s)!", "hit LegLeft 50", "wait 0.3");
             Image flash = Player.Head.GetComponentsInChildren<Image>().Single(i => i.name == "PulseBlur");
             Assert.InRange(flash.color.a, 0.2f, 0.22f);
         }
