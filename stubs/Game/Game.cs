@@ -65,6 +65,7 @@ namespace StandInGame
         private static RigManager Rig => Player.RigManager;
         private static Player_Health Health => Rig.GetComponent<Player_Health>();
         private static Rigidbody Body => Rig.physicsRig.GetComponent<Rigidbody>();
+        private static PopUpMenuView PopUp => Rig.GetComponentInChildren<PopUpMenuView>(true);
 
         /// <summary>
         /// Loads the mod as MelonLoader does, then opens the first scene.
@@ -178,9 +179,8 @@ namespace StandInGame
         /// </summary>
         public static void SetRadialOpen(bool open)
         {
-            PopUpMenuView popUp = Rig.GetComponentInChildren<PopUpMenuView>(true);
-            popUp.gameObject.SetActive(open);
-            if (open) popUp.radialPageView.Render(popUp.mainPage);
+            PopUp.gameObject.SetActive(open);
+            if (open) PopUp.radialPageView.Render(PopUp.mainPage);
         }
 
         /// <summary>
@@ -188,15 +188,15 @@ namespace StandInGame
         /// </summary>
         public static PageItem FindRadialItem(string itemName)
         {
-            PopUpMenuView popUp = Rig.GetComponentInChildren<PopUpMenuView>(true);
-            if (!popUp.gameObject.activeInHierarchy || popUp.radialPageView.page == null) return null;
-            return popUp.radialPageView.page.items.FirstOrDefault(i => i.name == itemName);
+            PageView view = PopUp.radialPageView;
+            if (!view.gameObject.activeInHierarchy || view.page == null) return null;
+            return view.page.items.FirstOrDefault(i => i.name == itemName);
         }
 
         /// <summary>
         /// Points the hand at an item of the open radial page, or at nothing.
         /// </summary>
-        public static void PointRadial(PageItem item) => Rig.GetComponentInChildren<PopUpMenuView>(true).radialPageView.pointedItem = item;
+        public static void PointRadial(PageItem item) => PopUp.radialPageView.pointedItem = item;
 
         /// <summary>
         /// An active object of the scene with that name, or null.
