@@ -14,6 +14,7 @@ using BoneLib;
 using BoneLib.BoneMenu;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
+using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.VRMK;
 using MelonLoader;
@@ -2156,7 +2157,7 @@ namespace LimbsPlus
             {
                 try
                 {
-                    Component comp = _localRig.GetComponentInChildren(Il2CppType.From(_playerHealthType), true);
+                    Component comp = CastToFoundType(_localRig.GetComponentInChildren(Il2CppType.From(_playerHealthType), true), _playerHealthType);
                     if (comp != null)
                     {
                         MethodInfo deathM = _playerHealthType.GetMethod("Death", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -2185,7 +2186,7 @@ namespace LimbsPlus
 
             try
             {
-                Component healthComp = rig.GetComponentInChildren(Il2CppType.From(_playerHealthType), true);
+                Component healthComp = CastToFoundType(rig.GetComponentInChildren(Il2CppType.From(_playerHealthType), true), _playerHealthType);
                 if (healthComp == null) return;
 
                 float vMax = GetFloatMember(healthComp, _maxHealthProp, _maxHealthField, BaseMaxStamina);
@@ -2843,7 +2844,7 @@ namespace LimbsPlus
                 bool touching = minDist < 0.135f;
                 if (!touching && _pageViewType != null && _pageItemType != null)
                 {
-                    Component pv = activeRadial.GetComponent(Il2CppType.From(_pageViewType));
+                    Component pv = CastToFoundType(activeRadial.GetComponent(Il2CppType.From(_pageViewType)), _pageViewType);
                     if (pv != null)
                     {
                         BindingFlags pvF = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.IgnoreCase;
@@ -2926,7 +2927,7 @@ namespace LimbsPlus
                 Transform rigRoot = rig.transform.root;
                 if (rigRoot == null) return null;
 
-                Component popupComp = rigRoot.GetComponentInChildren(Il2CppType.From(_popUpMenuType), true);
+                Component popupComp = CastToFoundType(rigRoot.GetComponentInChildren(Il2CppType.From(_popUpMenuType), true), _popUpMenuType);
                 if (popupComp == null || !popupComp.gameObject.activeInHierarchy) return null;
 
                 Component radialPv = null;
@@ -3733,6 +3734,16 @@ namespace LimbsPlus
             }
             catch { }
             return fallback;
+        }
+
+        /// <summary>
+        /// A lookup by game-side type returns a plain Component wrapper, which reflection on the
+        /// found type's members rejects; this returns it as that type, or null when it is not one.
+        /// </summary>
+        private static Component CastToFoundType(Component comp, Type foundType)
+        {
+            if (comp == null) return null;
+            return typeof(Il2CppObjectBase).GetMethod("TryCast").MakeGenericMethod(foundType).Invoke(comp, null) as Component;
         }
 
         /// <summary>

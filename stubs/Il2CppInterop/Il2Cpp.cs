@@ -1,16 +1,18 @@
-// Stand-in for Il2CppInterop's runtime (Il2CppSystem.Object, Type, Delegate, Action; Il2CppType and
-// DelegateSupport): game-side objects report their runtime type, and a game-side Action wraps and
+// Stand-in for Il2CppInterop's runtime (Il2CppObjectBase, Il2CppSystem.Object, Type, Delegate,
+// Action; Il2CppType and DelegateSupport): game-side objects report their runtime type, a wrapper
+// made under a base type casts back to the object's own type, and a game-side Action wraps and
 // invokes a managed delegate. Only the members the mod and the game stand-in call.
 using System;
+using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppSystem
 {
     /// <summary>
     /// Base of every game-side object.
     /// </summary>
-    public class Object
+    public class Object : Il2CppObjectBase
     {
-        public Type GetIl2CppType() => Il2CppInterop.Runtime.Il2CppType.From(GetType());
+        public Type GetIl2CppType() => Il2CppInterop.Runtime.Il2CppType.From((Native ?? this).GetType());
     }
 
     public class Type : Object
@@ -42,6 +44,23 @@ namespace Il2CppSystem
         }
 
         public void Invoke() => ((System.Action)Managed)();
+    }
+}
+
+namespace Il2CppInterop.Runtime.InteropTypes
+{
+    /// <summary>
+    /// Base of every managed wrapper of a game-side object. A lookup whose declared return type is
+    /// a base type hands out a wrapper of that base type, whose Native is the object found.
+    /// </summary>
+    public class Il2CppObjectBase
+    {
+        internal Il2CppObjectBase Native;
+
+        /// <summary>
+        /// The object as the asked-for type, or null when it is not one.
+        /// </summary>
+        public T TryCast<T>() where T : Il2CppObjectBase => (Native ?? this) as T;
     }
 }
 

@@ -1,6 +1,7 @@
 // Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, MonoBehaviour,
 // Resources): live objects with names, instance ids and destruction, components found through a
-// real parent/child hierarchy. Only the members the mod, the start and the tests call.
+// real parent/child hierarchy; a lookup by game-side type hands out a plain Component wrapper.
+// Only the members the mod, the start and the tests call.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,6 +34,18 @@ namespace UnityEngine
             Live.Add(this);
         }
 
+        /// <summary>
+        /// A wrapper of an existing object under a base type: the same instance id, and no new
+        /// live object.
+        /// </summary>
+        protected Object(Object native)
+        {
+            Native = native;
+            _instanceId = native._instanceId;
+        }
+
+        private Object Self => (Object)(Native ?? this);
+
         public virtual string name
         {
             get => _name;
@@ -58,10 +71,10 @@ namespace UnityEngine
         /// </summary>
         public static bool operator ==(Object a, Object b)
         {
-            bool aNull = a is null || a.Destroyed;
-            bool bNull = b is null || b.Destroyed;
+            bool aNull = a is null || a.Self.Destroyed;
+            bool bNull = b is null || b.Self.Destroyed;
             if (aNull || bNull) return aNull && bNull;
-            return ReferenceEquals(a, b);
+            return ReferenceEquals(a.Self, b.Self);
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
@@ -123,7 +136,11 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class => FindOn(typeof(T)) as T;
 
-        public Component GetComponent(Il2CppSystem.Type type) => FindOn(type.ManagedType);
+        /// <summary>
+        /// By game-side type, the component comes back as a plain Component, as the declared
+        /// return type gives it.
+        /// </summary>
+        public Component GetComponent(Il2CppSystem.Type type) => FindOn(type.ManagedType)?.AsComponent();
 
         internal Component FindOn(Type type) => Components.FirstOrDefault(c => type.IsInstanceOfType(c));
 
@@ -153,6 +170,20 @@ namespace UnityEngine
 
     public class Component : Object
     {
+        public Component()
+        {
+        }
+
+        private Component(Component native) : base(native)
+        {
+            gameObject = native.gameObject;
+        }
+
+        /// <summary>
+        /// This component wrapped as a plain Component; TryCast gives it back as its own type.
+        /// </summary>
+        internal Component AsComponent() => new Component(this);
+
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
 
@@ -171,7 +202,7 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => GetComponentInChildren(typeof(T), includeInactive) as T;
 
-        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive) => GetComponentInChildren(type.ManagedType, includeInactive);
+        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive) => GetComponentInChildren(type.ManagedType, includeInactive)?.AsComponent();
 
         private Component GetComponentInChildren(Type type, bool includeInactive)
         {
