@@ -745,11 +745,14 @@ namespace LimbsPlus
         {
             var page = Page.Root.CreatePage("Limbs+", new Color(0.95f, 0.7f, 0.2f));
 
-            // Turning the mod off resets all limbs and closes the panel. While it is off, OnUpdate
-            // returns at once and every prefix lets the original method run.
+            // Turning the mod off resets all limbs and closes the panel, then runs the speed, hand
+            // spring and screen-effect passes once on the reset limbs, which restores the speeds
+            // and springs and hides the effects. While it is off, OnUpdate returns at once and
+            // every prefix lets the original method run.
             page.CreateBool("Enabled", Color.green, IsEnabled, (val) => {
                 IsEnabled = val;
                 if (!val) { ResetAllLimbs(); SetBodyHudOpen(false); }
+                if (!val && _localRig != null) { UpdateStaminaAndMovement(_localRig); ApplyArmWeaknessAndTremor(); UpdateScreenEffects(); }
             });
 
             page.CreateFunction("Toggle Wrist Body HUD", new Color(0.95f, 0.75f, 0.2f), () => {

@@ -211,6 +211,11 @@ namespace LimbsPlus.Tests
 
             Run("menu Enabled = on", "wait 0.5", "menu Toggle Wrist Body HUD");
             Assert.Equal("440 / 440 HP", Show()[0]);
+
+            // Turning the mod off gives back the speed and grip it had lowered.
+            Run("hit ArmLeft 30", "hit ArmLeft 30", "fall 9", "wait 0.1", "menu Enabled = off");
+            Assert.Equal(3f, Speed.maxVelocity);
+            Assert.Equal(5000f, Spring("Hand (left)"));
         }
 
         [Fact]
