@@ -106,7 +106,7 @@ namespace LimbsPlus
         /// <summary>
         /// Current energy, kept between 0 and GetMaxStamina() by UpdateStaminaAndMovement.
         /// </summary>
-        private static float _currentStamina = 100f;
+        private static float _currentStamina = BaseMaxStamina;
         /// <summary>
         /// While unscaled time is below this, the player counts as exhausted even after stamina
         /// starts refilling. It is pushed 2.5 s ahead on every drained frame that ends at or below
@@ -978,7 +978,7 @@ namespace LimbsPlus
         {
             if (idx < 0 || idx >= 7) return false;
             if (LightBleeds[idx] || ArterialBleeds[idx] || Fractures[idx]) return true;
-            if (idx == 0 && HasActiveContusion()) return true; // Head contusion prevents head from regenerating
+            if (idx == (int)BodyZone.Head && HasActiveContusion()) return true; // Head contusion prevents head from regenerating
             return false;
         }
 
@@ -1270,8 +1270,8 @@ namespace LimbsPlus
                     // 1.3, so sprinting with both drains about 21.7 per second and empties 100
                     // stamina in about 4.6 s.
                     float drain = isSprinting ? 11.5f : 16.0f;
-                    if (CurrentZoneHp[2] <= 0.01f) drain *= 1.45f;
-                    if (Fractures[5] || Fractures[6]) drain *= 1.3f;
+                    if (CurrentZoneHp[(int)BodyZone.Stomach] <= 0.01f) drain *= 1.45f;
+                    if (Fractures[(int)BodyZone.LeftLeg] || Fractures[(int)BodyZone.RightLeg]) drain *= 1.3f;
 
                     _currentStamina = Mathf.Max(0f, _currentStamina - drain * dt);
 
@@ -1288,7 +1288,7 @@ namespace LimbsPlus
                     // moving slowly. A blacked thorax multiplies the rate by BaseLimbRegenPerSec,
                     // 0.65, which gives 9.1 per second when standing.
                     float regen = (horizSpeed < 0.25f) ? 14.0f : 7.5f;
-                    if (CurrentZoneHp[1] <= 0.01f) regen *= BaseLimbRegenPerSec;
+                    if (CurrentZoneHp[(int)BodyZone.Thorax] <= 0.01f) regen *= BaseLimbRegenPerSec;
                     _currentStamina = Mathf.Min(maxStam, _currentStamina + regen * dt);
                 }
             }
@@ -1298,8 +1298,8 @@ namespace LimbsPlus
             bool hasPk = HasActivePainkiller();
             bool isContused = !hasPk && HasActiveContusion();
             // A leg counts as broken when it is blacked or fractured.
-            bool leftLegBroken = !hasPk && (CurrentZoneHp[5] <= 0f || Fractures[5]);
-            bool rightLegBroken = !hasPk && (CurrentZoneHp[6] <= 0f || Fractures[6]);
+            bool leftLegBroken = !hasPk && (CurrentZoneHp[(int)BodyZone.LeftLeg] <= 0f || Fractures[(int)BodyZone.LeftLeg]);
+            bool rightLegBroken = !hasPk && (CurrentZoneHp[(int)BodyZone.RightLeg] <= 0f || Fractures[(int)BodyZone.RightLeg]);
             int brokenLegCount = (leftLegBroken ? 1 : 0) + (rightLegBroken ? 1 : 0);
             bool exhausted = !InfiniteStamina && (_currentStamina <= 0.5f || Time.unscaledTime < _staminaExhaustedUntil);
 
@@ -2017,7 +2017,7 @@ namespace LimbsPlus
 
             // Only direct overflow can end the player's life by emptying the head or thorax. DOT
             // overflow can leave them at 0 without triggering death here.
-            if (!isDotTick && (CurrentZoneHp[0] <= 0.01f || CurrentZoneHp[1] <= 0.01f))
+            if (!isDotTick && (CurrentZoneHp[(int)BodyZone.Head] <= 0.01f || CurrentZoneHp[(int)BodyZone.Thorax] <= 0.01f))
             {
                 TriggerLimbDeath();
             }
@@ -2115,14 +2115,14 @@ namespace LimbsPlus
             bool brokeSomething = false;
 
             // Each leg rolls on its own, and an existing fracture is left as it is.
-            if (!Fractures[5] && Rng.NextDouble() < fractureChance)
+            if (!Fractures[(int)BodyZone.LeftLeg] && Rng.NextDouble() < fractureChance)
             {
-                Fractures[5] = true;
+                Fractures[(int)BodyZone.LeftLeg] = true;
                 brokeSomething = true;
             }
-            if (!Fractures[6] && Rng.NextDouble() < fractureChance)
+            if (!Fractures[(int)BodyZone.RightLeg] && Rng.NextDouble() < fractureChance)
             {
-                Fractures[6] = true;
+                Fractures[(int)BodyZone.RightLeg] = true;
                 brokeSomething = true;
             }
 
@@ -2137,7 +2137,7 @@ namespace LimbsPlus
                 ApplyContusion(9f);
             }
 
-            Instance?.LoggerInstance.Msg($"[Limbs+] Hard landing ({fallSpeed:F1} m/s): -{perLegDmg:F1} HP/leg | Fractures: L={Fractures[5]}, R={Fractures[6]}");
+            Instance?.LoggerInstance.Msg($"[Limbs+] Hard landing ({fallSpeed:F1} m/s): -{perLegDmg:F1} HP/leg | Fractures: L={Fractures[(int)BodyZone.LeftLeg]}, R={Fractures[(int)BodyZone.RightLeg]}");
         }
 
         /// <summary>
@@ -2154,7 +2154,7 @@ namespace LimbsPlus
             // the call.
             _allowVanillaDeath = true;
 
-            CurrentZoneHp[1] = 0f;
+            CurrentZoneHp[(int)BodyZone.Thorax] = 0f;
 
             if (_localRig != null && _playerHealthType != null)
             {
@@ -2278,8 +2278,8 @@ namespace LimbsPlus
         private static void ApplyArmWeaknessAndTremor()
         {
             bool hasPk = HasActivePainkiller();
-            bool leftArmBad = !hasPk && (CurrentZoneHp[3] <= 0f || Fractures[3]);
-            bool rightArmBad = !hasPk && (CurrentZoneHp[4] <= 0f || Fractures[4]);
+            bool leftArmBad = !hasPk && (CurrentZoneHp[(int)BodyZone.LeftArm] <= 0f || Fractures[(int)BodyZone.LeftArm]);
+            bool rightArmBad = !hasPk && (CurrentZoneHp[(int)BodyZone.RightArm] <= 0f || Fractures[(int)BodyZone.RightArm]);
 
             PhysicsRig physRig = Player.GetPhysicsRig();
             if (physRig == null) return;
