@@ -1673,11 +1673,10 @@ namespace LimbsPlus
             bool hasOrigin = false;
             if (attackObj != null)
             {
-                object val;
                 // An origin of exactly zero is treated as missing, as is a member that is absent
                 // or does not hold a Vector3.
-                if (_attackOriginProp != null && (val = _attackOriginProp.GetValue(attackObj)) is Vector3 v1 && v1 != Vector3.zero) { attackOrigin = v1; hasOrigin = true; }
-                else if (_attackOriginField != null && (val = _attackOriginField.GetValue(attackObj)) is Vector3 v2 && v2 != Vector3.zero) { attackOrigin = v2; hasOrigin = true; }
+                if (_attackOriginProp != null && _attackOriginProp.GetValue(attackObj) is Vector3 v1 && v1 != Vector3.zero) { attackOrigin = v1; hasOrigin = true; }
+                else if (_attackOriginField != null && _attackOriginField.GetValue(attackObj) is Vector3 v2 && v2 != Vector3.zero) { attackOrigin = v2; hasOrigin = true; }
             }
 
             if (attackCol != null)
