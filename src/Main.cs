@@ -2348,14 +2348,14 @@ namespace LimbsPlus
                 // Fraction of the contusion still left, smoothed, so the tint starts at full
                 // strength and eases to nothing at the end.
                 float contusRatio = Mathf.Clamp01((_contusionUntilTime - now) / Mathf.Max(1f, _contusionDuration));
-                float fadeIn = Mathf.SmoothStep(0f, 1f, contusRatio);
+                float fade = Mathf.SmoothStep(0f, 1f, contusRatio);
 
                 // Red fill alpha is 0.08 with a ±0.02 wobble at 5.5 rad/s, scaled by the fade and
                 // capped at 0.16. The edges use 0.28 ± 0.06 at 6.2 rad/s.
-                float redOpac = 0.08f * fadeIn + (Mathf.Sin(now * 5.5f) * 0.02f * fadeIn);
+                float redOpac = 0.08f * fade + (Mathf.Sin(now * 5.5f) * 0.02f * fade);
                 if (_redTintOverlay != null) _redTintOverlay.color = new Color(0.85f, 0.08f, 0.08f, Mathf.Clamp(redOpac, 0f, 0.16f));
 
-                float edgeOpac = (0.28f + (Mathf.Sin(now * 6.2f) * 0.06f)) * fadeIn;
+                float edgeOpac = (0.28f + (Mathf.Sin(now * 6.2f) * 0.06f)) * fade;
                 Color edgeC = new Color(0.75f, 0.10f, 0.10f, Mathf.Clamp01(edgeOpac));
                 for (int i = 0; i < 4; i++)
                 {
@@ -2506,8 +2506,8 @@ namespace LimbsPlus
 
                 // The cross product of world up with the flat direction gives a horizontal
                 // sideways vector for the small side offset.
-                Vector3 upWrist = (Vector3.Cross(Vector3.up, -flatDir)).normalized;
-                targetPos = left.position + (Vector3.up * 0.135f) + (flatDir * 0.055f) + (upWrist * 0.03f);
+                Vector3 sideDir = (Vector3.Cross(Vector3.up, -flatDir)).normalized;
+                targetPos = left.position + (Vector3.up * 0.135f) + (flatDir * 0.055f) + (sideDir * 0.03f);
 
                 Vector3 faceDir = (targetPos - head.position).normalized;
                 // Looking from the head toward the panel points the panel's forward away from the
@@ -2649,8 +2649,8 @@ namespace LimbsPlus
                     // The cursor grows from 0.7 to 1.3 as the fingertip nears the plane over the
                     // last 240 units, and turns yellow within 12 units of it.
                     float dZ = 1f - Mathf.Clamp01(Mathf.Abs(localP.z) / 240f);
-                    float sForcing = Mathf.Lerp(0.7f, 1.3f, dZ);
-                    _fingerCursorRt.localScale = new Vector3(sForcing, sForcing, 1f);
+                    float cursorScale = Mathf.Lerp(0.7f, 1.3f, dZ);
+                    _fingerCursorRt.localScale = new Vector3(cursorScale, cursorScale, 1f);
 
                     if (localP.z >= -12f)
                     {
@@ -3075,11 +3075,11 @@ namespace LimbsPlus
         // Draws the pixel-block body figure, one block list per zone
         private static void BuildTarkovSoldierMosaic(Transform parent)
         {
-            GameObject standGo = new GameObject("TarkovSoldierMosaic");
-            standGo.transform.SetParent(parent, false);
-            RectTransform standRt = standGo.AddComponent<RectTransform>();
-            standRt.anchoredPosition = new Vector2(-10f, 64f);
-            standRt.sizeDelta = new Vector2(316.8f, 422.4f); // 6.6f per block x 48 wide, 6.6f per block x 64 high
+            GameObject mosaicGo = new GameObject("TarkovSoldierMosaic");
+            mosaicGo.transform.SetParent(parent, false);
+            RectTransform mosaicRt = mosaicGo.AddComponent<RectTransform>();
+            mosaicRt.anchoredPosition = new Vector2(-10f, 64f);
+            mosaicRt.sizeDelta = new Vector2(316.8f, 422.4f); // 6.6f per block x 48 wide, 6.6f per block x 64 high
 
             int[,] zoneMap = new int[64, 48];
             int[,] layerMap = new int[64, 48];
@@ -3175,7 +3175,7 @@ namespace LimbsPlus
             // The outline pass reads the original layerMap and writes to a clone, so new outline
             // cells do not affect their neighbours' tests. Only base-layer cells next to an empty
             // cell become layer 2; cells that border another zone stay unchanged.
-            int[,] finalShadow = (int[,])layerMap.Clone();
+            int[,] outlinedLayerMap = (int[,])layerMap.Clone();
             // Border rows and columns are never filled, so the neighbour checks stay inside the
             // array.
             for (int y = 1; y < 63; y++)
@@ -3188,7 +3188,7 @@ namespace LimbsPlus
                     if (l == 1)
                     {
                         bool exterior = (zoneMap[y - 1, x] == 0 || zoneMap[y + 1, x] == 0 || zoneMap[y, x - 1] == 0 || zoneMap[y, x + 1] == 0);
-                        if (exterior) finalShadow[y, x] = 2;
+                        if (exterior) outlinedLayerMap[y, x] = 2;
                     }
                 }
             }
@@ -3204,7 +3204,7 @@ namespace LimbsPlus
                 while (x < 48)
                 {
                     int z = zoneMap[y, x];
-                    int l = finalShadow[y, x];
+                    int l = outlinedLayerMap[y, x];
                     if (z == 0 || l == 0)
                     {
                         x++;
@@ -3214,13 +3214,13 @@ namespace LimbsPlus
                     int w = 1;
                     // Run-length merge: a row of 11 equal cells becomes one block 72.75 units wide
                     // instead of 11 Images.
-                    while (x + w < 48 && zoneMap[y, x + w] == z && finalShadow[y, x + w] == l)
+                    while (x + w < 48 && zoneMap[y, x + w] == z && outlinedLayerMap[y, x + w] == l)
                     {
                         w++;
                     }
 
                     GameObject pxBlock = new GameObject("Px");
-                    pxBlock.transform.SetParent(standGo.transform, false);
+                    pxBlock.transform.SetParent(mosaicGo.transform, false);
 
                     RectTransform pxRt = pxBlock.AddComponent<RectTransform>();
                     pxRt.anchorMin = new Vector2(0.5f, 0.5f);
@@ -3545,7 +3545,7 @@ namespace LimbsPlus
             }
 
             // Update mosaic pixels based on each limb's health percentage
-            Color reinforcedC = new Color(0.04f, 0.05f, 0.06f, 0.98f);
+            Color outlineC = new Color(0.04f, 0.05f, 0.06f, 0.98f);
             // Four fixed shades serve layers 2, 5, 6 and 7; only layers 1, 3 and 4 follow health.
             Color mattC = new Color(0.05f, 0.07f, 0.06f, 0.96f);
             Color brightC = new Color(0.14f, 0.16f, 0.19f, 0.98f);
@@ -3577,8 +3577,8 @@ namespace LimbsPlus
                 // Layer 1 is the fill colour darkened to about 80%. Layers 3 and 4 blend it 56%
                 // and 76% toward near-white for the highlights.
                 Color baseC = isBlacked ? new Color(0.24f, 0.05f, 0.05f, 0.94f) : new Color(fillC.r * 0.78f, fillC.g * 0.82f, fillC.b * 0.78f, 0.92f);
-                Color shadow30 = isBlacked ? new Color(0.62f, 0.16f, 0.16f, 0.98f) : Color.Lerp(fillC, new Color(0.84f, 0.94f, 0.86f, 1f), 0.56f);
-                Color shadow40 = isBlacked ? new Color(0.86f, 0.24f, 0.22f, 1f) : Color.Lerp(fillC, new Color(0.95f, 1f, 0.96f, 1f), 0.76f);
+                Color highlightC = isBlacked ? new Color(0.62f, 0.16f, 0.16f, 0.98f) : Color.Lerp(fillC, new Color(0.84f, 0.94f, 0.86f, 1f), 0.56f);
+                Color strongHighlightC = isBlacked ? new Color(0.86f, 0.24f, 0.22f, 1f) : Color.Lerp(fillC, new Color(0.95f, 1f, 0.96f, 1f), 0.76f);
 
                 List<MosaicBlock> blockList = _zoneMosaicBlocks[i];
                 for (int k = 0; k < blockList.Count; k++)
@@ -3588,9 +3588,9 @@ namespace LimbsPlus
                     switch (mb.Layer)
                     {
                         case 1: mb.Img.color = baseC; break;
-                        case 2: mb.Img.color = reinforcedC; break;
-                        case 3: mb.Img.color = shadow30; break;
-                        case 4: mb.Img.color = shadow40; break;
+                        case 2: mb.Img.color = outlineC; break;
+                        case 3: mb.Img.color = highlightC; break;
+                        case 4: mb.Img.color = strongHighlightC; break;
                         case 5: mb.Img.color = mattC; break;
                         case 6: mb.Img.color = brightC; break;
                         case 7: mb.Img.color = glowOpC; break;
