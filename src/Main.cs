@@ -3007,7 +3007,7 @@ namespace LimbsPlus
             borderOutline.effectColor = new Color(0.24f, 0.26f, 0.28f, 0.85f);
             borderOutline.effectDistance = new Vector2(1.5f, -1.5f);
 
-            // ---------- 1. Top Status Row ----------
+            // ---------- Top Status Row ----------
             _totalHpText = CreateUiText(_bodyHudPanelGo.transform, "TotalHp", "440 / 440 HP", 16, TextAnchor.MiddleLeft, new Color(0.18f, 0.82f, 0.14f, 1f));
             _totalHpText.rectTransform.anchoredPosition = new Vector2(-150f, 306f);
             _totalHpText.rectTransform.sizeDelta = new Vector2(190f, 24f);
@@ -3020,10 +3020,10 @@ namespace LimbsPlus
             _energyValueText.rectTransform.anchoredPosition = new Vector2(150f, 306f);
             _energyValueText.rectTransform.sizeDelta = new Vector2(190f, 24f);
 
-            // ---------- 2. Central Mosaic Silhouette ----------
+            // ---------- Central Mosaic Silhouette ----------
             BuildTarkovSoldierMosaic(_bodyHudPanelGo.transform);
 
-            // ---------- 3. Limb Cards & Bars ----------
+            // ---------- Limb Cards & Bars ----------
             // Head
             CreateBeveledLimbCard(_bodyHudPanelGo.transform, BodyZone.Head, new Vector2(146f, 224f));
             // Thorax
@@ -3039,12 +3039,12 @@ namespace LimbsPlus
             // Left Leg
             CreateBeveledLimbCard(_bodyHudPanelGo.transform, BodyZone.LeftLeg, new Vector2(138f, -112f));
 
-            // ---------- 4. Status Bars Row (Subtle Horizontal Bars above buttons) ----------
+            // ---------- Status Bars Row (Subtle Horizontal Bars above buttons) ----------
             _energyBarFill = CreateStatusBar(_bodyHudPanelGo.transform, "EnergyBar", new Vector2(0f, -184f), new Vector2(450f, 11f), new Color(0.22f, 0.54f, 0.72f, 1f));
             // Both bars span 450 units, and the health bar sits just below the energy bar.
             _healthBarFill = CreateStatusBar(_bodyHudPanelGo.transform, "HealthBar", new Vector2(0f, -200f), new Vector2(450f, 11f), new Color(0.14f, 0.68f, 0.12f, 1f));
 
-            // ---------- 5. Poke Buttons ----------
+            // ---------- Poke Buttons ----------
             CreatePokeButton(_bodyHudPanelGo.transform, "BANDAGE", "BANDAGE", new Vector2(-189f, -242f), new Vector2(118f, 42f), new Color(0.11f, 0.13f, 0.16f, 0.96f), new Color(0.2f, 0.26f, 0.32f, 0.98f), new Color(0.55f, 0.62f, 0.68f, 0.85f), 12, () => HealFirstLightBleed());
             // Buttons are 118 units wide at x ±63 and ±189, which leaves 8-unit gaps and ends 17
             // units inside the panel edge. Each action routes through the same item methods as the
@@ -3057,7 +3057,7 @@ namespace LimbsPlus
             // the poke loop.
             CreatePokeButton(_bodyHudPanelGo.transform, "CLOSE", "CLOSE", new Vector2(0f, -296f), new Vector2(210f, 44f), new Color(0.12f, 0.14f, 0.17f, 0.96f), new Color(0.22f, 0.26f, 0.32f, 0.98f), new Color(0.55f, 0.62f, 0.68f, 0.85f), 16, () => SetBodyHudOpen(false));
 
-            // ---------- 6. Cursor Indicator ----------
+            // ---------- Cursor Indicator ----------
             GameObject fc = new GameObject("FingerCursorDot");
             fc.transform.SetParent(_bodyHudPanelGo.transform, false);
             _fingerCursorRt = fc.AddComponent<RectTransform>();
